@@ -25,7 +25,7 @@ public partial class App : Application
             // Runs before the main window and its view model are created, so no binding made after
             // this uses attribute-based validation.
             DisableAvaloniaDataAnnotationValidation();
-            var main = new MainWindow { DataContext = new MainViewModel() };
+            var main = new MainWindow { DataContext = new MainWindowViewModel() };
             desktop.MainWindow = main;
 
             // The theme watcher is only created on Windows. On other platforms _watcher stays

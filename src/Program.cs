@@ -9,6 +9,9 @@ namespace FontExtractor;
 /// </summary>
 internal static class Program
 {
+    /// <summary>
+    /// Avalonia desktop apps on Windows expect a single-threaded apartment UI thread.
+    /// </summary>
     [STAThread]
     public static void Main(string[] args)
         => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

@@ -111,8 +111,8 @@ public static class FontExportService
             // below 256 to survive the byte conversion.
             FontArchive.Write(
                 stream,
-                atlasWidth: atlas.Width,
-                atlasHeight: atlas.Height,
+                sourceWidth: atlas.Width,
+                sourceHeight: atlas.Height,
                 fontSize: (byte)fontSize,
                 ratio: (byte)ratio,
                 atlas.Records,

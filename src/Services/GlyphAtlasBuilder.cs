@@ -139,10 +139,10 @@ public static class GlyphAtlasBuilder
                     cp,
                     advances[i],
                     cellWidth,
-                    inkLeft: originX,
-                    inkTop: y,
-                    inkRight: originX + (inkWidth + cellHeight) / 2,
-                    inkBottom: baseline + naturalInks[i].Bottom);
+                    X1: originX,
+                    Y1: y,
+                    X2: originX + (inkWidth + cellHeight) / 2,
+                    Y2: baseline + naturalInks[i].Bottom);
 
                 run.BaselineOrigin = new Point(originX, baseline);
                 ctx.DrawGlyphRun(Brushes.White, run);
