@@ -146,7 +146,9 @@ public static class GlyphAtlasBuilder
 
                 run.BaselineOrigin = new Point(originX, baseline);
                 ctx.DrawGlyphRun(Brushes.White, run);
-                layouts[i] = new GlyphLayout(originX, baseline, naturalInks[i]);
+                // The ink was measured at (0, 0); moved to the glyph's origin it is a rectangle on
+                // the atlas.
+                layouts[i] = new GlyphLayout(originX, baseline, naturalInks[i].Translate(new Vector(originX, baseline)));
             }
         }
 
