@@ -34,8 +34,11 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Progress<T> captures the UI synchronization context when it is created here, so the
         // callback can set controls directly.
+        // Reports are posted, so the last ones can arrive after OnExtract has finished; those are
+        // dropped rather than overwrite its summary and reset bar.
         _progress = new Progress<ExportStage>(stage =>
         {
+            if (!_vm.Busy) return;
             ExportProgress.Value = stage.Percent;
             // The "Ready" stage moves the bar but leaves the current status text alone.
             if (stage.StageKey != "Ready")

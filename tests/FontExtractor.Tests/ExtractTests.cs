@@ -1,0 +1,58 @@
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using FontExtractor.Localization;
+using Xunit;
+
+namespace FontExtractor.Tests;
+
+public class ExtractTests
+{
+    /// <summary>
+    /// Presses Extract from a dispatcher job, as input arrives, and waits until the export and
+    /// every job it queued have run.
+    /// </summary>
+    private static async Task Extract(MainWindow window)
+    {
+        var button = window.FindControl<Button>("ExtractButton")!;
+        Dispatcher.UIThread.Post(() => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
+        Dispatcher.UIThread.RunJobs();
+        for (int i = 0; i < 1000 && window.ViewModelForTest.Busy; i++)
+            await Task.Delay(10);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task Extract_writes_the_font_file_and_ends_on_the_saved_summary()
+    {
+        var window = TestApp.NewWindow();
+        var vm = window.ViewModelForTest;
+        window.ApplyRangeForTest('A', 'Z');
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out.font");
+        TestApp.SavePath = path;
+
+        await Extract(window);
+
+        byte[] bytes = File.ReadAllBytes(path);
+        Assert.Equal("\u0008FONTV0_2", Encoding.ASCII.GetString(bytes, 0, 9));
+        // Magic (9 bytes), a bool, source width and height come before the glyph count.
+        Assert.Equal(26, BitConverter.ToInt32(bytes, 18));
+        Assert.Equal("Success", vm.StatusKind);
+        Assert.StartsWith(Loc.F("Saved", path) + " · ", vm.StatusText);
+        Assert.Equal(0, window.FindControl<ProgressBar>("ExportProgress")!.Value);
+    }
+
+    [AvaloniaFact]
+    public async Task Extract_with_a_cancelled_dialog_says_so()
+    {
+        var window = TestApp.NewWindow();
+        window.ApplyRangeForTest('A', 'Z');
+        TestApp.SavePath = null;
+
+        await Extract(window);
+
+        Assert.Equal(Loc.L("Cancelled"), window.ViewModelForTest.StatusText);
+    }
+}
