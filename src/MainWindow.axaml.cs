@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             or nameof(MainWindowViewModel.Spread)
             or nameof(MainWindowViewModel.Ratio);
 
-        if (fontChanged) UpdatePreviewFont();
+        if (fontChanged || e.PropertyName is nameof(MainWindowViewModel.Size)) UpdatePreviewFont();
         if (fontChanged || sdfTuning) ScheduleSdfPreview();
     }
 
