@@ -51,6 +51,10 @@ public partial class MainWindow : Window
             (_, _) => _painting = false,
             Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble,
             handledEventsToo: true);
+        // A cell's ToggleButton handles PointerPressed in its own class handler first, so presses
+        // are taken on the grid while they tunnel down, before the button sees them.
+        CharMap.AddHandler(PointerPressedEvent, OnCellPointerPressed,
+            Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddHandler(PointerCaptureLostEvent,
             (_, _) => _painting = false,
             Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
@@ -528,8 +532,11 @@ public partial class MainWindow : Window
 
     private void OnCellPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (sender is ToggleButton { DataContext: GlyphCellViewModel cell })
+        if (e.Source is StyledElement { DataContext: GlyphCellViewModel cell })
         {
+            // The pressed cell must not keep the pointer, or the cells dragged over get no
+            // PointerEntered. Released first, so its PointerCaptureLost can't end this drag.
+            e.Pointer.Capture(null);
             _painting = true;
             // The drag paints the inverse of the first cell's state onto every cell it enters.
             // Pressing a selected cell therefore deselects along the drag.
