@@ -19,9 +19,7 @@ public class ExtractTests
         var button = window.FindControl<Button>("ExtractButton")!;
         Dispatcher.UIThread.Post(() => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
         Dispatcher.UIThread.RunJobs();
-        for (int i = 0; i < 1000 && window.ViewModelForTest.Busy; i++)
-            await Task.Delay(10);
-        Dispatcher.UIThread.RunJobs();
+        await TestApp.WaitUntil(() => !window.ViewModelForTest.Busy);
     }
 
     [AvaloniaFact]
@@ -54,5 +52,34 @@ public class ExtractTests
         await Extract(window);
 
         Assert.Equal(Loc.L("Cancelled"), window.ViewModelForTest.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task Extract_without_a_selection_or_a_font_says_so_and_opens_no_dialog()
+    {
+        var window = TestApp.NewWindow();
+        var vm = window.ViewModelForTest;
+        int dialogs = TestApp.DialogsOpened;
+
+        await Extract(window);
+        Assert.Equal(Loc.L("NoChars"), vm.StatusText);
+
+        vm.SelectedFamily = null;
+        await Extract(window);
+        Assert.Equal(Loc.L("NoFont"), vm.StatusText);
+        Assert.Equal(dialogs, TestApp.DialogsOpened);
+    }
+
+    [AvaloniaFact]
+    public async Task Extract_that_cannot_write_the_file_reports_the_error()
+    {
+        var window = TestApp.NewWindow();
+        window.ApplyRangeForTest('A', 'Z');
+        TestApp.SavePath = Path.Combine(Path.GetTempPath(), "no-such-folder-" + Guid.NewGuid(), "out.font");
+
+        await Extract(window);
+
+        Assert.Equal("Error", window.ViewModelForTest.StatusKind);
+        Assert.StartsWith(Loc.F("Error", ""), window.ViewModelForTest.StatusText);
     }
 }
