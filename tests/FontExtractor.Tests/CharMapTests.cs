@@ -97,7 +97,7 @@ public class CharMapTests
         var window = TestApp.NewWindow();
         EnterRange(window, from, to);
 
-        Click(window, "ApplyButton");
+        window.ClickApplyForTest();
 
         Assert.Empty(window.ViewModelForTest.SelectedCodes);
         Assert.Equal(Loc.L("InvalidRange"), window.ViewModelForTest.StatusText);

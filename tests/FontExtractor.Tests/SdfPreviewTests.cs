@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using FontExtractor.Localization;
 using Avalonia.Media;
+using FontExtractor.Localization;
 using FontExtractor.Services;
 using Xunit;
 
