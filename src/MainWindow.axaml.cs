@@ -445,8 +445,8 @@ public partial class MainWindow : Window
             s = s[2..];
             hex = true;
         }
-        // At most six digits after the prefix, which covers 10FFFF.
-        if (s.Length == 0 || s.Length > 6) return false;
+        // At most seven digits after the prefix, which covers 10FFFF and its decimal form 1114111.
+        if (s.Length == 0 || s.Length > 7) return false;
 
         // Hex is used with a U+/0x prefix or when a hex letter appears. Otherwise the text is
         // decimal: "U+1600" gives 0x1600, "1F600" gives 0x1F600, and "1600" gives 1600.

@@ -146,7 +146,7 @@ public static class FontExportService
         try
         {
             string? path = Path.Combine(System.AppContext.BaseDirectory, DebugBitmapName);
-            var bitmap = new WriteableBitmap(
+            using var bitmap = new WriteableBitmap(
                 new PixelSize(width, height),
                 new Vector(96, 96),
                 PixelFormat.Bgra8888,

@@ -141,7 +141,7 @@ public static class GlyphAtlasBuilder
                     cellWidth,
                     X1: originX,
                     Y1: y,
-                    X2: originX + (inkWidth + cellHeight) / 2,
+                    X2: originX + inkWidth,
                     Y2: baseline + naturalInks[i].Bottom);
 
                 run.BaselineOrigin = new Point(originX, baseline);

@@ -1,7 +1,9 @@
 using System.Text;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Threading;
 using FontExtractor.Localization;
 using Xunit;
@@ -37,6 +39,12 @@ public class ExtractTests
         Assert.Equal("\u0008FONTV0_2", Encoding.ASCII.GetString(bytes, 0, 9));
         // Magic (9 bytes), a bool, source width and height come before the glyph count.
         Assert.Equal(26, BitConverter.ToInt32(bytes, 18));
+        // The ninth record, for 'I', starts after the 24-byte header and eight 50-byte records;
+        // its X1 and X2 lie 18 and 34 bytes in, and span the glyph's ink.
+        vm.CurrentTypeface!.TryGetGlyph('I', out ushort glyph);
+        var run = new GlyphRun(vm.CurrentTypeface, vm.Size, "I".AsMemory(), new[] { glyph }, default(Point));
+        int record = 24 + 8 * 50;
+        Assert.Equal(run.InkBounds.Width, BitConverter.ToDouble(bytes, record + 34) - BitConverter.ToDouble(bytes, record + 18), 6);
         Assert.Equal("Success", vm.StatusKind);
         Assert.StartsWith(Loc.F("Saved", path) + " · ", vm.StatusText);
         Assert.Equal(0, window.FindControl<ProgressBar>("ExportProgress")!.Value);
