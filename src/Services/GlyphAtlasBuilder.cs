@@ -43,22 +43,22 @@ public static class GlyphAtlasBuilder
         }
 
         FontMetrics metrics = glyphTypeface.Metrics;
-        double height = metrics.DesignEmHeight;
-        double designLineSpacing = metrics.LineSpacing / height;
-        double designAscent = System.Math.Abs(metrics.Ascent) / height;
+        double designEmHeight = metrics.DesignEmHeight;
+        double designLineSpacing = metrics.LineSpacing / designEmHeight;
+        double designAscent = Math.Abs(metrics.Ascent) / designEmHeight;
 
         // Shape every codepoint exactly once; the same runs back both the metrics
         // and the rasterised pixels.
         int n = codepoints.Count;
         // A near-square grid: for 10 codepoints, cols = 3 and rows = ceil(10 / 3) = 4.
-        int cols = System.Math.Max(1, (int)System.Math.Sqrt(n));
+        int cols = Math.Max(1, (int)Math.Sqrt(n));
         int rows = (n + cols - 1) / cols;
 
         var runs = new GlyphRun?[n];
         var naturalInks = new Rect[n];
         var advances = new double[n];
-        double ascentEm = 0;
-        double maxExtentEm = 0;
+        double inkAscent = 0;
+        double inkDescent = 0;
         for (int i = 0; i < n; i++)
         {
             int cp = codepoints[i];
@@ -82,24 +82,24 @@ public static class GlyphAtlasBuilder
                 runs[i] = run;
                 // Ink bounds are in pixels relative to the baseline, with Top negative above it,
                 // so -Top is the ascent.
-                ascentEm = System.Math.Max(ascentEm, -ink.Top);
-                maxExtentEm = System.Math.Max(maxExtentEm, ink.Bottom);
+                inkAscent = Math.Max(inkAscent, -ink.Top);
+                inkDescent = Math.Max(inkDescent, ink.Bottom);
             }
 
             // Converts design units to pixels. For example, an advance of 1024 units with a
             // 2048-unit em at 32 px gives 16.
-            advances[i] = glyphTypeface.GetGlyphAdvance(glyph) / height * fontSize;
+            advances[i] = glyphTypeface.GetGlyphAdvance(glyph) / designEmHeight * fontSize;
         }
 
         // Take the larger of the font's ascent and the measured ink so every glyph fits.
-        double baselineEm = System.Math.Max(designAscent, ascentEm / fontSize);
-        double cellWidthEm = System.Math.Max(designLineSpacing, baselineEm + maxExtentEm / fontSize);
-        double cellWidth = fontSize * designLineSpacing;
-        double cellHeight = fontSize;
-        double rowHeight = fontSize * cellWidthEm;
+        double baselineEm = Math.Max(designAscent, inkAscent / fontSize);
+        double rowHeightEm = Math.Max(designLineSpacing, baselineEm + inkDescent / fontSize);
+        double lineHeight = fontSize * designLineSpacing;
+        double cellWidth = fontSize;
+        double rowHeight = fontSize * rowHeightEm;
 
-        int width = (int)System.Math.Ceiling(cellHeight * cols);
-        int totalHeight = (int)System.Math.Ceiling(rowHeight * rows);
+        int width = (int)Math.Ceiling(cellWidth * cols);
+        int totalHeight = (int)Math.Ceiling(rowHeight * rows);
 
         var records = new GlyphRecord[n];
         var layouts = new GlyphLayout[n];
@@ -127,18 +127,18 @@ public static class GlyphAtlasBuilder
                 GlyphRun? run = runs[i];
                 if (run is null)
                 {
-                    records[i] = GlyphRecord.Invisible(cp, advances[i], cellWidth);
+                    records[i] = GlyphRecord.Invisible(cp, advances[i], lineHeight);
                     layouts[i] = new GlyphLayout(0, 0, new Rect(0, 0, 0, 0));
                     continue;
                 }
 
                 double inkWidth = naturalInks[i].Width;
                 // Example: at 32 px in column 2 with ink 20 wide, originX = 64 + 16 - 10 = 70.
-                double originX = col * cellHeight + cellHeight / 2 - inkWidth / 2;
+                double originX = col * cellWidth + cellWidth / 2 - inkWidth / 2;
                 records[i] = new GlyphRecord(
                     cp,
                     advances[i],
-                    cellWidth,
+                    lineHeight,
                     X1: originX,
                     Y1: y,
                     X2: originX + inkWidth,
