@@ -47,7 +47,7 @@ public partial class App : Application
         // yet.
         for (int i = plugins.Count - 1; i >= 0; i--)
         {
-            if (plugins[i] is Avalonia.Data.Core.Plugins.DataAnnotationsValidationPlugin)
+            if (plugins[i] is DataAnnotationsValidationPlugin)
                 plugins.RemoveAt(i);
         }
     }

@@ -49,15 +49,15 @@ public partial class MainWindow : Window
         // already handled. Otherwise a drag that ends over a cell would keep painting.
         AddHandler(PointerReleasedEvent,
             (_, _) => _painting = false,
-            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble,
+            RoutingStrategies.Direct | RoutingStrategies.Bubble,
             handledEventsToo: true);
         // A cell's ToggleButton handles PointerPressed in its own class handler first, so presses
         // are taken on the grid while they tunnel down, before the button sees them.
         CharMap.AddHandler(PointerPressedEvent, OnCellPointerPressed,
-            Avalonia.Interactivity.RoutingStrategies.Tunnel);
+            RoutingStrategies.Tunnel);
         AddHandler(PointerCaptureLostEvent,
             (_, _) => _painting = false,
-            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
+            RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         _sdfTimer = new DispatcherTimer
         {
@@ -200,10 +200,10 @@ public partial class MainWindow : Window
         ApplyRangeFromInputs();
     }
 
-    public void ClickAllForTest() => AllButton.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    public void ClickNoneForTest() => NoneButton.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    public void ClickInvertForTest() => InvertButton.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    public void ClickApplyForTest() => ApplyButton.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+    public void ClickAllForTest() => AllButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    public void ClickNoneForTest() => NoneButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    public void ClickInvertForTest() => InvertButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    public void ClickApplyForTest() => ApplyButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     public void SetBoldForTest(bool value) => BoldCheck.IsChecked = value;
 
     public Task RebuildSdfPreviewForTest() => RebuildSdfPreviewAsync();

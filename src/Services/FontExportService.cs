@@ -57,7 +57,7 @@ public static class FontExportService
         // message rather than partway through.
         if (!storage.CanSave)
         {
-            throw new System.InvalidOperationException(
+            throw new InvalidOperationException(
                 "The current platform cannot show a save-file dialog.");
         }
 
@@ -145,7 +145,7 @@ public static class FontExportService
     {
         try
         {
-            string? path = Path.Combine(System.AppContext.BaseDirectory, DebugBitmapName);
+            string path = Path.Combine(AppContext.BaseDirectory, DebugBitmapName);
             using var bitmap = new WriteableBitmap(
                 new PixelSize(width, height),
                 new Vector(96, 96),

@@ -32,7 +32,7 @@ public static class FontGlyphEnumerator
         for (uint windowBase = 0; windowBase < scalarCount; windowBase += windowSize)
         {
             // The final window overruns the scalar range and is truncated, not wrapped.
-            int windowUsed = (int)System.Math.Min(
+            int windowUsed = (int)Math.Min(
                 windowSize,
                 scalarCount - windowBase);
 

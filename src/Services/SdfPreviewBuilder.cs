@@ -79,9 +79,9 @@ public static class SdfPreviewBuilder
             // The baseline sits BaselineEm ems below the top of its line, scaled along with
             // everything else.
             double baselineY = pad + li * lineHeight * (1 + lineGap) * scale + atlas.BaselineEm * fontSize * scale;
-            foreach (char ch2 in lines[li])
+            foreach (char c in lines[li])
             {
-                if (!byCode.TryGetValue(ch2, out int gi)) { penX += fontSize * 0.25 * scale; continue; }
+                if (!byCode.TryGetValue(c, out int gi)) { penX += fontSize * 0.25 * scale; continue; }
                 var r = atlas.Records[gi];
                 // A record whose X2 is negative infinity only advances the pen and is never drawn.
                 if (double.IsNegativeInfinity(r.X2)) { penX += r.AdvanceWidth * scale; continue; }
@@ -104,7 +104,6 @@ public static class SdfPreviewBuilder
         double penX, double baselineY, double scale,
         int spread, int ratio)
     {
-        _ = atlas.Records[gi];
         var layout = atlas.Layouts[gi];
         // The field reaches up to spread pixels beyond the ink. The cell is grown by that plus one
         // pixel, then clipped to the atlas.

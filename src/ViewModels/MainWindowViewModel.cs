@@ -258,9 +258,9 @@ public sealed class MainWindowViewModel : ObservableObject
         if (glyphTypeface != null)
         {
             var result = FontGlyphEnumerator.EnumerateMappedCodes(glyphTypeface);
-            codes = result.Item1;
+            codes = result.Codepoints;
             // Shown in the font info label as the skipped non-BMP count.
-            SkippedNonBmp = result.Item2;
+            SkippedNonBmp = result.ExcludedAboveBmp;
         }
 
         AllCodes = codes;
